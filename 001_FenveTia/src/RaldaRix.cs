@@ -9,6 +9,17 @@ using Microsoft.Exchange.Data.Transport.Routing;
 
 namespace FenveTia
 {
+    // The routing agent factory.
+    public sealed class RaldaRixFactory : RoutingAgentFactory
+    {
+        // Create the routing agent instance.
+        public override RoutingAgent CreateAgent(SmtpServer server)
+        {
+            // Each call returns a new agent that subscribes its own handler.
+            return new RaldaRix();
+        }
+    }
+
     public sealed class RaldaRix : RoutingAgent
     {
         public static bool debugenabled = true;
