@@ -313,6 +313,7 @@ namespace FenveTia
                                 {
                                     //match - no filesize check needed
                                     violating_attachments++;
+                                    violating_attachments_extended = violating_attachments_extended + " - " + attachment.FileName;
                                     email_violating_attachments_array.Append(attachment.FileName);
                                     if (filteraction == "stamp")
                                     {
