@@ -543,7 +543,7 @@ namespace FenveTia
             {
                 smtphost = "localhost";
             }
-            string smtpport_string = readoption("smtpserver", (basefolder + @"config\notification.cfg")).ToLower().Trim();
+            string smtpport_string = readoption("smtpport", (basefolder + @"config\notification.cfg")).ToLower().Trim();
             int smtpport = 25;
             try
             {
