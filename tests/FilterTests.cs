@@ -35,23 +35,15 @@ public class FilterTests : IDisposable
     [InlineData("exceptionfrom=carol@example.com;alice@", false)]
     [InlineData("exceptionto=nobody@example.com,bob@", false)]
     [InlineData("exceptionfrom=carol@example.com\nexceptionto=nobody@example.com", true)]
-    public void AnExceptionForTheSenderOrARecipientLiftsTheRule(string exceptions, bool blocked)
-    {
-        folder.Rule("pdf", "extension=.pdf\naction=block\n" + exceptions + "\n");
-
-        Assert.Equal(blocked, folder.Submit(Host.Message("", "report.pdf")));
-    }
-
-    [Theory]
     [InlineData("minsize=50", true)]
     [InlineData("minsize=200", false)]
     [InlineData("maxsize=200", true)]
     [InlineData("maxsize=50", false)]
     [InlineData("minsize=50\nmaxsize=200", true)]
     [InlineData("minsize=150\nmaxsize=200", false)]
-    public void SizeLimitsDecideWhetherAHundredByteAttachmentFits(string sizes, bool blocked)
+    public void ExceptionsAndSizeLimitsDecideWhetherARuleFitsAHundredByteAttachment(string fields, bool blocked)
     {
-        folder.Rule("pdf", "extension=.pdf\naction=block\n" + sizes + "\n");
+        folder.Rule("pdf", "extension=.pdf\naction=block\n" + fields + "\n");
 
         Assert.Equal(blocked, folder.Submit(Host.Message("", "report.pdf")));
     }

@@ -82,7 +82,7 @@ namespace Chilkat
     {
         public string SmtpHost { get; set; }
 
-        public int SmtpPort { get; set; } = 25;
+        public int SmtpPort { get; set; }
 
         // No key unlocks this stand-in.
         public bool UnlockComponent(string unlockCode)
