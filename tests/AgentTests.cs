@@ -31,7 +31,7 @@ public class AgentTests
     }
 
     [Fact]
-    public void RaldaRixLeavesAMarkedMessageAloneAndProcessesAnEmptyMarker()
+    public void RaldaRixLeavesAMarkedMessageFromAnInternalSenderAloneAndProcessesAnEmptyOrExternalMarker()
     {
         using (BaseFolder folder = new BaseFolder())
         {
@@ -42,6 +42,7 @@ public class AgentTests
             Assert.Equal(before, Host.Written(marked));
 
             Assert.True(folder.Submit(Host.Message("X-SYTEVEXExchAttachFilter:\r\n", "tool.exe")));
+            Assert.True(folder.Submit(Host.Message("X-SYTEVEXExchAttachFilter: 0f8fad5b-d9cb-469f-a165-70867728950e\r\nFrom: eve@example.net\r\n", "tool.exe")));
         }
     }
 }

@@ -109,15 +109,15 @@ namespace FenveTia
             {
                 logmsg = logmsg + getcurrenttime() + " : Message already contains X-SYTEVEXExchAttachFilter header entry : " + header.Value.ToString() + "\n";
 
-                if (header.Value.ToString().Trim() != "")
+                if (header.Value.ToString().Trim() != "" && checkdomainmatch(e.MailItem.FromAddress.ToString(), readoption("internaldomains", (basefolder + @"config\notification.cfg")).ToLower().Trim()))
                 {
-                    //A header with a non-empty value was found. Ignore this email, since we have already been handling it.
+                    //A header with a non-empty value was found on a message from an internal sender. Ignore this email, since we have already been handling it.
                     continue_processing = false;
                 }
                 else
                 {
-                    logmsg = logmsg + getcurrenttime() + " : X-SYTEVEXExchAttachFilter header is emtpy, so message will be processed anyway\n";
-                    //A header was found, but with an empty value : process normally
+                    logmsg = logmsg + getcurrenttime() + " : X-SYTEVEXExchAttachFilter header is emtpy or comes from an external sender, so message will be processed anyway\n";
+                    //A header was found, but with an empty value or from an external sender : process normally
                     continue_processing = true;
                 }
             }
