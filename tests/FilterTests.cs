@@ -76,7 +76,7 @@ public class FilterTests : IDisposable
     }
 
     [Fact]
-    public void QuarantineSavesTheMarkedMessageUnderItsGuidAndDeletesIt()
+    public void QuarantineSavesTheMarkedMessageUnderItsGuidAndDeletesItOnlyOnceSaved()
     {
         folder.Rule("zip", "extension=.zip\naction=quarantine\n");
 
@@ -86,6 +86,9 @@ public class FilterTests : IDisposable
         string text = File.ReadAllText(saved);
         Assert.Contains("X-SYTEVEXExchAttachFilter: " + Path.GetFileNameWithoutExtension(saved), text);
         Assert.Contains("filename=\"archive.zip\"", text);
+
+        folder.Set("options.cfg", "quarantinefolder", folder.Root + "missing");
+        Assert.False(folder.Submit(Host.Message("", "archive.zip")));
     }
 
     [Theory]

@@ -415,11 +415,14 @@ namespace FenveTia
                             logwrite("", getcurrenttime() + " : ** To : " + email_to);
                             logwrite("", getcurrenttime() + " : ** Subject : " + email_subject);
 
+                            bool quarantined = false;
                             try
                             {
-                                Stream quarantinestream = new FileStream(quarantinepath + msg_guid + ".eml", FileMode.OpenOrCreate);
-                                e.MailItem.Message.MimeDocument.WriteTo(quarantinestream);
-                                quarantinestream.Close();
+                                using (Stream quarantinestream = new FileStream(quarantinepath + msg_guid + ".eml", FileMode.OpenOrCreate))
+                                {
+                                    e.MailItem.Message.MimeDocument.WriteTo(quarantinestream);
+                                }
+                                quarantined = true;
 
                                 logmsg = logmsg + getcurrenttime() + " :      ** Message quarantined as " + quarantinepath + msg_guid + ".eml **\n";
                             }
@@ -429,17 +432,21 @@ namespace FenveTia
                                 logmsg = logmsg + getcurrenttime() + " :  ** Error : " + erfs.Message.ToString() + "\n";
                             }
 
-                            notify(email_from, email_to, email_subject, email_timestamp, email_attachments, email_violating_attachments, email_policy, filteraction, msg_guid);
+                            //a message that could not be saved stays in the queue
+                            if (quarantined)
+                            {
+                                notify(email_from, email_to, email_subject, email_timestamp, email_attachments, email_violating_attachments, email_policy, filteraction, msg_guid);
 
 
-                            try
-                            {
-                                source.Delete();
-                                logmsg = logmsg + getcurrenttime() + " :      ** Message quarantined and then removed from queue **\n";
-                            }
-                            catch (Exception er)
-                            {
-                                logmsg = logmsg + getcurrenttime() + " :     ** Unable to remove message from queue : " + er.Message.ToString() + "\n";
+                                try
+                                {
+                                    source.Delete();
+                                    logmsg = logmsg + getcurrenttime() + " :      ** Message quarantined and then removed from queue **\n";
+                                }
+                                catch (Exception er)
+                                {
+                                    logmsg = logmsg + getcurrenttime() + " :     ** Unable to remove message from queue : " + er.Message.ToString() + "\n";
+                                }
                             }
 
                         }
