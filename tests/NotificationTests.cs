@@ -89,8 +89,8 @@ internal sealed class SmtpListener : IDisposable
 
     internal SmtpListener()
     {
-        // A free port under 32768: RaldaRix reads the port as an Int16.
-        for (Port = 20000 + new Random().Next(10000); listener == null; )
+        // A free port above 32767, beyond an Int16.
+        for (Port = 40000 + new Random().Next(10000); listener == null; )
         {
             try
             {

@@ -554,7 +554,7 @@ namespace FenveTia
             int smtpport = 25;
             try
             {
-                smtpport = Convert.ToInt16(smtpport_string);
+                smtpport = Convert.ToInt32(smtpport_string);
             }
             catch
             {
