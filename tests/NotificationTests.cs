@@ -55,7 +55,7 @@ public class NotificationTests : IDisposable
     }
 
     [Fact]
-    public void QuarantineTellsInternalSendersAndRecipientsButNotAnExternalSender()
+    public void QuarantineTellsInternalSendersAndInternalAndExternalRecipientsButNotAnExternalSender()
     {
         folder.Rule("zip", "extension=.zip\naction=quarantine\n");
 
@@ -67,6 +67,13 @@ public class NotificationTests : IDisposable
         Assert.Empty(MailsTo("eve@example.net"));
         Assert.All(MailsTo("bob@example.com"), mail => Assert.Contains("<p>A message to you from ", mail.HtmlBody));
         Assert.Equal(2, MailsTo("bob@example.com").Length);
+
+        // Each recipient of a mixed message gets the notice of its own side.
+        smtp.Mails.Clear();
+        folder.Set("notification.cfg", "quarantine_notifyexternalrecipient", "true");
+        Assert.True(folder.Submit(Host.Message("To: bob@example.com, dave@example.org\r\n", "archive.zip")));
+        Assert.Equal("bob@example.com", Assert.Single(Assert.Single(MailsTo("bob@example.com")).To.Mailboxes).Address);
+        Assert.Equal("dave@example.org", Assert.Single(Assert.Single(MailsTo("dave@example.org")).To.Mailboxes).Address);
     }
 
     [Fact]

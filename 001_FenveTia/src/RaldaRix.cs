@@ -655,7 +655,7 @@ namespace FenveTia
                             string[] maddress = to.Split(new Char[] { ',' });
                             for (int cm = 0; cm < maddress.Length; cm++)
                             {
-                                if (maddress[cm].Trim() != "")
+                                if (maddress[cm].Trim() != "" && checkdomainmatch(maddress[cm], readoption("internaldomains", (basefolder + @"config\notification.cfg")).ToLower().Trim()))
                                 {
                                     email.AddTo(maddress[cm], maddress[cm]);
                                 }
@@ -673,7 +673,7 @@ namespace FenveTia
             {
                 if (to != "")
                 {
-                    if (!checkdomainmatch(to, readoption("internaldomains", (basefolder + @"config\notification.cfg")).ToLower().Trim()))
+                    if (Array.Exists(to.Split(new Char[] { ',' }), address => !checkdomainmatch(address, readoption("internaldomains", (basefolder + @"config\notification.cfg")).ToLower().Trim())))
                     {
                         FileInfo info = new FileInfo(basefolder + @"config\notification_" + action + "_recipient.txt");
                         if (info.Exists)
@@ -683,7 +683,7 @@ namespace FenveTia
                             string[] maddress = to.Split(new Char[] { ',' });
                             for (int cm = 0; cm < maddress.Length; cm++)
                             {
-                                if (maddress[cm].Trim() != "")
+                                if (maddress[cm].Trim() != "" && !checkdomainmatch(maddress[cm], readoption("internaldomains", (basefolder + @"config\notification.cfg")).ToLower().Trim()))
                                 {
                                     email.AddTo(maddress[cm], maddress[cm]);
                                 }
