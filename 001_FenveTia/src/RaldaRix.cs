@@ -24,6 +24,7 @@ namespace FenveTia
     {
         public static bool debugenabled = true;
         public static bool verbosedebug = true;
+        [ThreadStatic]
         public static string logmsg = "";
         public static string basefolder = @"C:\SYTEVEXAttachFilterAgent\";
         public static string quarantinepath = "";
