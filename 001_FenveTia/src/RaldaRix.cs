@@ -255,7 +255,7 @@ namespace FenveTia
                                             logmsg = logmsg + getcurrenttime() + " :           File size check 1 result : no match \n";
                                         }
                                     }
-                                    if ((minsize_real <= 0) && (maxsize_real >= 0))
+                                    if ((minsize_real <= 0) && (maxsize_real >= 0) && !match)
                                     {
                                         logmsg = logmsg + getcurrenttime() + " :           File size check 2 : is file < maximum size ? (Ignore minimum size)\n";
                                         if (filesize <= maxsize_real)
@@ -271,7 +271,7 @@ namespace FenveTia
                                             logmsg = logmsg + getcurrenttime() + " :           File size check 2 result : no match \n";
                                         }
                                     }
-                                    if ((minsize_real >= 0) && (maxsize_real <= 0))
+                                    if ((minsize_real >= 0) && (maxsize_real <= 0) && !match)
                                     {
                                         logmsg = logmsg + getcurrenttime() + " :           File size check 3 : is file > minimum size ? (Ignore maximum size)\n";
                                         if (filesize >= minsize_real)
