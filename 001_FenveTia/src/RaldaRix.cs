@@ -718,12 +718,12 @@ namespace FenveTia
                 email.Subject = subjected;
                 email.From = emailfrom;
                 email.SetHtmlBody(buffer);
-                mailman.SendEmail(email);
+                bool sent = mailman.SendEmail(email);
                 email.Dispose();
                 mailman.Dispose();
 
                 logwrite("", getcurrenttime() + " : Email from " + email.From + " to " + toaddresses + " Subject : " + subjected);
-                logwrite("", getcurrenttime() + " : Email sent");
+                logwrite("", getcurrenttime() + (sent ? " : Email sent" : " : Email could not be sent"));
 
 
             }
