@@ -741,7 +741,7 @@ namespace FenveTia
             {
                 for (int k = 0; k < origdomains.Length && !response; k++)
                 {
-                    if (emails[i].Contains(origdomains[k]))
+                    if (emails[i].Trim().EndsWith("@" + origdomains[k].Trim()) || emails[i].Trim().EndsWith("." + origdomains[k].Trim()))
                     {
                         response = true;
                     }
