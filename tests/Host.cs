@@ -36,7 +36,7 @@ internal static class Host
 // and RaldaRix pointed at it; the agent is created through its factory, as Exchange would.
 internal sealed class BaseFolder : IDisposable
 {
-    private static readonly string Shipped = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../001_FenveTia/SYTEVEXAttachFilterAgent/"));
+    private static readonly string Shipped = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../FenveTia/SYTEVEXAttachFilterAgent/"));
     internal readonly string Root = Path.GetTempPath() + Guid.NewGuid() + "/sytevexattachfilteragent/";
 
     internal BaseFolder()
