@@ -98,11 +98,11 @@ namespace FenveTia
             {
                 logmsg = logmsg + getcurrenttime() + " : Message does not contain X-SYTEVEXExchAttachFilter header entry yet\n";
 
-                MimeNode wantedNode = ((MimeNode)list).LastChild;
+                MimeNode wantedNode = list.LastChild;
 
                 TextHeader tHdr = new TextHeader("X-SYTEVEXExchAttachFilter", msg_guid);
 
-                ((MimeNode)list).InsertBefore(tHdr, wantedNode);
+                list.InsertBefore(tHdr, wantedNode);
 
                 logmsg = logmsg + getcurrenttime() + " : X-SYTEVEXExchAttachFilter header entry stamped onto message. New guid : " + msg_guid + "\n";
             }
