@@ -51,7 +51,6 @@ namespace FenveTia
             string email_attachments = "";
             string email_violating_attachments = "";
             string email_policy = "";
-            string rule_action_result = "";
 
             Chilkat.StringArray email_attachments_array = new Chilkat.StringArray();
             email_attachments_array.Unique = true;
@@ -879,7 +878,6 @@ namespace FenveTia
 
                     string logfile = "W" + NoOfWeek().ToString().Trim() + "-" + months[DateTime.Now.Month - 1].ToString().Trim() + "-log.txt";
 
-                    getcurrenttime();
                     if (custmsg.Trim() == "")
                     {
                         custmsg = strex;
@@ -1007,8 +1005,6 @@ namespace FenveTia
                 if (allow_matching && fileinfo.Exists && !matchfound)
                 {
                     logmsg = logmsg + getcurrenttime() + " :           Processing rule file " + fileinfo.FullName + "\n";
-
-                    readoption("description", fileinfo.FullName).Trim().ToLower();
 
                     attachmentfilenamefilter = readoption("filename", fileinfo.FullName).Trim().ToLower();
                     attachmentfileextensionfilter = readoption("extension", fileinfo.FullName).Trim().ToLower();
