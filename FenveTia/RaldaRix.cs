@@ -22,8 +22,8 @@ namespace FenveTia
 
     public sealed class RaldaRix : RoutingAgent
     {
-        public static bool debugenabled = true;
-        public static bool verbosedebug = true;
+        public static bool verboselogging = true;
+        public static bool debuglogging = true;
         [ThreadStatic]
         public static string logmsg = "";
         public static string basefolder = @"C:\SYTEVEXAttachFilterAgent\";
@@ -61,19 +61,19 @@ namespace FenveTia
             //Check and save global agent settings
             if (readoption("verboselogging", (basefolder + @"config\options.cfg")).Trim().ToLower() == "true")
             {
-                debugenabled = true;
+                verboselogging = true;
             }
             else
             {
-                debugenabled = false;
+                verboselogging = false;
             }
             if (readoption("debuglogging", (basefolder + @"config\options.cfg")).Trim().ToLower() == "true")
             {
-                verbosedebug = true;
+                debuglogging = true;
             }
             else
             {
-                verbosedebug = false;
+                debuglogging = false;
             }
             quarantinepath = readoption("quarantinefolder", (basefolder + @"config\options.cfg")).Trim().ToLower();
             if (!quarantinepath.EndsWith(@"\"))
@@ -459,8 +459,8 @@ namespace FenveTia
                 }
             }
 
-            //debuglogging
-            if (debugenabled)
+            //verboselogging
+            if (verboselogging)
             {
                 logwrite("", logmsg + "\n\n");
             }
@@ -1128,7 +1128,7 @@ namespace FenveTia
             }
 
             //debugging all active rule parameters
-            if (verbosedebug == true)
+            if (debuglogging == true)
             {
                 logwrite("", "-------DEBUG INFO for this message------\n");
                 logwrite("", logmsg);
