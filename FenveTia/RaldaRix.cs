@@ -233,8 +233,8 @@ namespace FenveTia
                                     logmsg = logmsg + getcurrenttime() + " :           This rule dictates that we need to validate attachment file size\n";
 
                                     Stream attachmentstream = attachment.GetContentReadStream();
-                                    byte[] attrachment_filecontents = ReadFully(attachmentstream, (int)attachmentstream.Length);
-                                    filesize = attrachment_filecontents.Length;
+                                    byte[] attachment_filecontents = ReadFully(attachmentstream, (int)attachmentstream.Length);
+                                    filesize = attachment_filecontents.Length;
                                     attachmentstream.Dispose();
 
                                     logmsg = logmsg + getcurrenttime() + " :       !! Attachment file size : " + filesize.ToString() + " bytes\n";
